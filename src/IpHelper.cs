@@ -215,7 +215,7 @@ internal static class IpHelper
         finally { Marshal.FreeHGlobal(ptr); }
     }
 
-    internal static (IPAddress addr, int prefix) ParseCidr(string s, bool network)
+    internal static (IPAddress Addr, int Len) ParseCidr(string s, bool network)
     {
         var p = (s ?? "").Trim().Split('/');
         if (!IPAddress.TryParse(p[0], out var ip)) throw new FormatException("Not an IP address: " + s);
