@@ -1,9 +1,16 @@
 #!/usr/bin/env bash
-# Publishes TelviRio and starts it under Wine, on the current display or a private Xvfb.
+# Starts the VPN backend's replacement on 127.0.0.1, then publishes TelviRio and starts it under
+# Wine, on the current display or a private Xvfb. Extra arguments go to the backend, such as
+# --account you@example.org:password to make an account at start.
 set -euo pipefail
 . "$(dirname "$0")/env.sh"
 bash "$ROOT/scripts/setup.sh"
+dotnet build "$ROOT/stubs/Backend" -v q -nologo
 dotnet publish "$ROOT/src" -c Release -r win-x64 --self-contained -o "$OUT" -v q -nologo
+dotnet "$ROOT/stubs/Backend/bin/Debug/net10.0/Backend.dll" --cert "$ROOT/.certs/proxy.pfx" "$@" &
+backend=$!
+trap 'kill $backend 2>/dev/null' EXIT
+sleep 2
 ensure_display
 echo "TelviRio is starting on display $DISPLAY."
 wine "$OUT/TelviRio.exe"
