@@ -30,3 +30,24 @@ if ! cmp -s "$certs/proxy.crt" /usr/local/share/ca-certificates/telvirio-backend
   cp "$certs/proxy.crt" /usr/local/share/ca-certificates/telvirio-backend.crt
   update-ca-certificates >/dev/null 2>&1
 fi
+# The stand-ins for what Wine lacks (stubs/windows), built and installed into the prefix:
+# netsh.exe in place of Wine's, Wine's own iphlpapi beside it as iphlpwine.dll for the
+# iphlpapi stand-in to forward to, and wireguard.dll and iphlpapi.dll kept in stubs/ for the
+# scripts to put beside TelviRio.exe.
+src="$ROOT/stubs/windows" sys="$WINEPREFIX/drive_c/windows/system32" built="$WINEPREFIX/stubs"
+wine_dlls=/usr/lib/x86_64-linux-gnu/wine/x86_64-windows
+mkdir -p "$built"
+cp "$wine_dlls/iphlpapi.dll" "$sys/iphlpwine.dll"
+ours=$(grep -oE 'WINAPI [A-Za-z0-9]+\(' "$src/iphlpapi.c" | sed -E 's/WINAPI |\(//g')
+{ echo EXPORTS
+  x86_64-w64-mingw32-objdump -p "$wine_dlls/iphlpapi.dll" | sed -n '/Ordinal\/Name Pointer/,/^$/p' |
+    grep -oE '\] [A-Za-z0-9_]+' | cut -c3- | grep -vxF "$ours" | sed 's/.*/  &=iphlpwine.&/'
+} > "$built/iphlpapi.def"
+x86_64-w64-mingw32-gcc -shared -O2 -o "$built/iphlpapi.dll" "$src/iphlpapi.c" "$built/iphlpapi.def" -lws2_32
+x86_64-w64-mingw32-gcc -shared -O2 -o "$built/wireguard.dll" "$src/wireguard.c"
+x86_64-w64-mingw32-gcc -O2 -o "$sys/netsh.exe" "$src/netsh.c"
+for exe in TelviRio.exe TelviRio.Tests.exe; do
+  wine reg add "HKCU\\Software\\Wine\\AppDefaults\\$exe\\DllOverrides" /v iphlpapi /d native,builtin /f >/dev/null 2>&1
+done
+wine reg add "HKCU\\Software\\Wine\\DllOverrides" /v netsh.exe /d native,builtin /f >/dev/null 2>&1
+wineserver -w

@@ -288,9 +288,8 @@ sealed class TunnelService : ServiceBase
                 }
                 catch (Exception e)
                 {
-                    // A failed up may have left a half-configured adapter or routes, and Down
-                    // removes them before the error is reported.
-                    Down("failed up");
+                    // Up itself takes down a half-configured adapter; a refused configuration
+                    // leaves a running tunnel as it was.
                     _lastError = e.Message;
                     Log("up failed: " + e.Message);
                     return new PipeReply
@@ -398,6 +397,9 @@ sealed class TunnelService : ServiceBase
             try { LeakGuard.Apply(dns!, v4Full, v6, Log); }
             catch (Exception e) { Log("leak guard failed: " + e.Message); }
         }
+        // A failed up may have left a half-configured adapter or routes, and Down removes them
+        // before the error is reported.
+        catch { Down("failed up"); throw; }
         finally { Array.Clear(key); }
     }
 

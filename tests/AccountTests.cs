@@ -19,7 +19,7 @@ public class AccountTests
         var api = Snap(c)["api"]!;
         Assert.Equal("ok", (string?)api["msgKind"]);
         Assert.Equal(s.ApiBase, (string?)api["full"]);
-        Assert.Equal(2, Snap(c)["servers"]!.AsArray().Count);
+        Assert.Equal(3, Snap(c)["servers"]!.AsArray().Count);
         Assert.Equal(s.ApiBase, Store.LoadPrefs().Api);
 
         await c.SetServer("http://127.0.0.1:1");

@@ -7,7 +7,6 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 
 namespace Backend;
@@ -57,7 +56,7 @@ public sealed class BackendServer : IAsyncDisposable
         builder.WebHost.UseUrls(url);
         var app = builder.Build();
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")))!.AsObject();
-        var proxy = new BrowserProxy(X509CertificateLoader.LoadPkcs12FromFile(certPath, ""), proxyHost, proxyPort);
+        var proxy = new BrowserProxy(certPath, proxyHost, proxyPort);
         var server = new BackendServer(app, proxy, data);
         proxy.Owner = server;
         Routes.Map(app, server);

@@ -1,17 +1,48 @@
 // The backend replacement's HTTPS proxy, handed out for free locations: TLS, Basic credentials
 // per browser session, CONNECT and absolute-form HTTP relayed to the target, and the bytes
-// counted for the session's account.
+// counted for the session's account. TLS is BouncyCastle's, so that it serves the same under
+// Wine, whose Schannel refuses .NET's server handshake, as on Linux.
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tls;
+using Org.BouncyCastle.Tls.Crypto;
+using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 
 namespace Backend;
 
-sealed class BrowserProxy(X509Certificate2 cert, string host, int port) : IDisposable
+sealed class BrowserProxy : IDisposable
 {
-    readonly TcpListener _listener = new(IPAddress.Loopback, port);
+    readonly BcTlsCrypto _crypto = new(new SecureRandom());
+    readonly Certificate _chain;
+    readonly AsymmetricKeyParameter _key;
+    readonly string host;
+
+    /// <summary>The certificate and key from a PKCS#12 file with an empty password.</summary>
+    internal BrowserProxy(string pfx, string host, int port)
+    {
+        var store = new Pkcs12StoreBuilder().Build();
+        using (var f = File.OpenRead(pfx)) store.Load(f, []);
+        var alias = store.Aliases.First(store.IsKeyEntry);
+        _key = store.GetKey(alias).Key;
+        _chain = new Certificate(store.GetCertificateChain(alias).Select(c => (TlsCertificate)new BcTlsCertificate(_crypto, c.Certificate.GetEncoded())).ToArray());
+        this.host = host;
+        _listener = new(IPAddress.Loopback, port);
+    }
+
+    sealed class Server(BrowserProxy p) : DefaultTlsServer(p._crypto)
+    {
+        protected override ProtocolVersion[] GetSupportedVersions() => ProtocolVersion.TLSv12.Only();
+        protected override TlsCredentialedSigner GetRsaSignerCredentials() =>
+            new BcDefaultTlsCredentialedSigner(new TlsCryptoParameters(m_context), p._crypto, p._key, p._chain,
+                m_context.SecurityParameters.ClientSigAlgs?.FirstOrDefault(a => a.Signature == SignatureAlgorithm.rsa)
+                ?? new SignatureAndHashAlgorithm(HashAlgorithm.sha256, SignatureAlgorithm.rsa));
+    }
+
+    readonly TcpListener _listener;
     readonly CancellationTokenSource _cts = new();
     internal BackendServer Owner = null!;
     internal string Host => host;
@@ -35,8 +66,9 @@ sealed class BrowserProxy(X509Certificate2 cert, string host, int port) : IDispo
         using (client)
         try
         {
-            var tls = new SslStream(client.GetStream());
-            await tls.AuthenticateAsServerAsync(cert);
+            var protocol = new TlsServerProtocol(client.GetStream());
+            await Task.Run(() => protocol.Accept(new Server(this)));
+            var tls = protocol.Stream;
             var (head, rest) = await ReadHead(tls);
             if (head == null) return;
             var lines = head.Split("\r\n");
@@ -94,12 +126,14 @@ sealed class BrowserProxy(X509Certificate2 cert, string host, int port) : IDispo
     static Task Reply(Stream s, string status, bool close = true) =>
         s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {status}\r\n" + (close ? "Content-Length: 0\r\nConnection: close\r\n" : "") + "\r\n")).AsTask();
 
-    static async Task Pump(Stream from, Stream to, Action<int> counted)
+    // Blocking copies on their own threads: BouncyCastle's stream has no async calls of its own,
+    // and Stream's fallback would hold a write back until the pending read ends.
+    static Task Pump(Stream from, Stream to, Action<int> counted) => Task.Run(() =>
     {
         var buf = new byte[16384];
         int n;
-        while ((n = await from.ReadAsync(buf)) > 0) { await to.WriteAsync(buf.AsMemory(0, n)); counted(n); }
-    }
+        while ((n = from.Read(buf)) > 0) { to.Write(buf, 0, n); counted(n); }
+    });
 
     static async Task<(string? head, byte[] rest)> ReadHead(Stream s)
     {
@@ -107,7 +141,7 @@ sealed class BrowserProxy(X509Certificate2 cert, string host, int port) : IDispo
         int n = 0;
         while (n < buf.Length)
         {
-            var r = await s.ReadAsync(buf.AsMemory(n));
+            var r = await Task.Run(() => s.Read(buf, n, buf.Length - n));
             if (r <= 0) return (null, []);
             n += r;
             int e = buf.AsSpan(0, n).IndexOf("\r\n\r\n"u8);
