@@ -163,7 +163,7 @@ internal static class IpHelper
             var (code, outp) = Netsh(a);
             // A bare "Ok." is three characters and is not logged; anything longer or a non-zero
             // code is.
-            if (code != 0 || outp.Length > 2)
+            if (code != 0 || outp.Length > 3)
                 log($"netsh {string.Join(' ', a.Skip(1).Take(3))} rc={code} {outp}");
         }
         log($"dns via {(dns.Count == 0 ? "none sent" : viaApi ? "SetInterfaceDnsSettings" : "netsh")}, metric 5, mtu {mtu}");
