@@ -59,9 +59,9 @@ internal static class Installer
             {
                 // Only a real SID is written; anything else throws before the service is touched.
                 var owner = new SecurityIdentifier(args.Length > 1 ? args[1] : "");
+                // Secured first, so owner.sid is written into a real folder and takes its rules.
                 TunnelService.SecureDataDir();
                 File.WriteAllText(TunnelService.OwnerFile, owner.Value);
-                TunnelService.SecureDataDir();
                 RemoveService();
                 Sc("create", ServiceName, "binPath=", $"\"{ExePath}\" --service", "type=", "own",
                    "start=", "auto", "obj=", "LocalSystem", "DisplayName=", "TelviRio");

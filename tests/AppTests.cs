@@ -35,10 +35,11 @@ public class AppTests
     internal static TextBox StateBox(MainForm f) => All(f).OfType<TextBox>().First(t => t.ReadOnly && t.Multiline);
 
     [Fact]
-    public void WindowShowsTheSnapshotAndRefusesABadServerAddress()
+    public async Task WindowShowsTheSnapshotAndRefusesABadServerAddress()
     {
+        Store.SavePrefs(new Prefs { Api = (await Stub.Get()).ApiBase });
         string state = "", status = "";
-        OnUiThread(f => StateBox(f).Text.Contains("\"view\": \"state\""), f =>
+        OnUiThread(f => StateBox(f).Text.Contains("Loopback Plus"), f =>
         {
             state = StateBox(f).Text;
             All(f).OfType<TextBox>().First(t => !t.ReadOnly && !t.Multiline).Text = "not a url";
@@ -48,6 +49,7 @@ public class AppTests
             status = StateBox(f).Text;
         });
         Assert.Contains("\"version\": \"" + Program.Version + "\"", state);
+        Assert.Contains("\"view\": \"state\"", state);
         Assert.Contains("That isn't a web address", status);
     }
 
