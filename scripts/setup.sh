@@ -50,4 +50,6 @@ for exe in TelviRio.exe TelviRio.Tests.exe; do
   wine reg add "HKCU\\Software\\Wine\\AppDefaults\\$exe\\DllOverrides" /v iphlpapi /d native,builtin /f >/dev/null 2>&1
 done
 wine reg add "HKCU\\Software\\Wine\\DllOverrides" /v netsh.exe /d native,builtin /f >/dev/null 2>&1
+# Windows opens .log files in Notepad, as Open log expects; Wine's prefix has no such entry.
+wine reg add "HKCR\\.log" /ve /d txtfile /f >/dev/null 2>&1
 wineserver -w
