@@ -5,7 +5,6 @@
 // 402 to it, and the checkout page takes no payment. Only a test's own call (SetPlan, Suspend)
 // changes a plan or suspends an account.
 using System.Collections.Concurrent;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 

@@ -19,7 +19,11 @@ sealed class BrowserProxy : IDisposable
     readonly BcTlsCrypto _crypto = new(new SecureRandom());
     readonly Certificate _chain;
     readonly AsymmetricKeyParameter _key;
-    readonly string host;
+    readonly TcpListener _listener;
+    readonly CancellationTokenSource _cts = new();
+    internal BackendServer Owner = null!;
+    internal string Host { get; }
+    internal int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     /// <summary>The certificate and key from a PKCS#12 file with an empty password.</summary>
     internal BrowserProxy(string pfx, string host, int port)
@@ -29,7 +33,7 @@ sealed class BrowserProxy : IDisposable
         var alias = store.Aliases.First(store.IsKeyEntry);
         _key = store.GetKey(alias).Key;
         _chain = new Certificate(store.GetCertificateChain(alias).Select(c => (TlsCertificate)new BcTlsCertificate(_crypto, c.Certificate.GetEncoded())).ToArray());
-        this.host = host;
+        Host = host;
         _listener = new(IPAddress.Loopback, port);
     }
 
@@ -41,12 +45,6 @@ sealed class BrowserProxy : IDisposable
                 m_context.SecurityParameters.ClientSigAlgs?.FirstOrDefault(a => a.Signature == SignatureAlgorithm.rsa)
                 ?? new SignatureAndHashAlgorithm(HashAlgorithm.sha256, SignatureAlgorithm.rsa));
     }
-
-    readonly TcpListener _listener;
-    readonly CancellationTokenSource _cts = new();
-    internal BackendServer Owner = null!;
-    internal string Host => host;
-    internal int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     internal void Start()
     {
