@@ -65,6 +65,9 @@ public sealed class BackendServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>Ends when the host is asked to stop (SIGTERM, Ctrl+C).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync() { _proxy.Dispose(); await _app.StopAsync(); await _app.DisposeAsync(); }
 
     // ---- test-only calls: nothing on the HTTP side reaches these ----
