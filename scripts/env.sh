@@ -9,3 +9,8 @@ ensure_display() {
     pgrep -f "Xvfb $DISPLAY" >/dev/null || { Xvfb "$DISPLAY" -screen 0 1280x900x24 >/dev/null 2>&1 & sleep 1; }
   fi
 }
+# TelviRio published for win-x64 into $OUT, with the Windows stand-ins beside it.
+publish_app() {
+  dotnet publish "$ROOT/src" -c Release -r win-x64 --self-contained -o "$OUT" -v q -nologo &&
+    cp "$WINEPREFIX/stubs/wireguard.dll" "$WINEPREFIX/stubs/iphlpapi.dll" "$OUT/"
+}

@@ -6,8 +6,7 @@ set -euo pipefail
 . "$(dirname "$0")/env.sh"
 bash "$ROOT/scripts/setup.sh"
 dotnet build "$ROOT/stubs/Backend" -v q -nologo
-dotnet publish "$ROOT/src" -c Release -r win-x64 --self-contained -o "$OUT" -v q -nologo
-cp "$WINEPREFIX/stubs/wireguard.dll" "$WINEPREFIX/stubs/iphlpapi.dll" "$OUT/"
+publish_app
 dotnet "$ROOT/stubs/Backend/bin/Debug/net10.0/Backend.dll" --cert "$ROOT/.certs/proxy.pfx" "$@" &
 backend=$!
 trap 'kill $backend 2>/dev/null' EXIT

@@ -6,8 +6,7 @@ set -uo pipefail
 bash "$ROOT/scripts/setup.sh" || exit 1
 rm -rf "$OUT"
 dotnet publish "$ROOT/tests" -c Release -r win-x64 --self-contained -o "$OUT" -v q -nologo || exit 1
-dotnet publish "$ROOT/src" -c Release -r win-x64 --self-contained -o "$OUT" -v q -nologo || exit 1
-cp "$WINEPREFIX/stubs/wireguard.dll" "$WINEPREFIX/stubs/iphlpapi.dll" "$OUT/" || exit 1
+publish_app || exit 1
 ensure_display
 wineserver -p >/dev/null 2>&1
 log=$(mktemp)

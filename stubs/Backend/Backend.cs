@@ -78,6 +78,10 @@ public sealed class BackendServer : IAsyncDisposable
     public Account AddAccount(string email, string password) =>
         Accounts.GetOrAdd(email, e => new Account { Email = e, Password = password });
 
+    /// <summary>The account with this email and password, or null.</summary>
+    internal Account? Authenticate(string email, string password) =>
+        Accounts.TryGetValue(email, out var a) && a.Password == password ? a : null;
+
     internal JsonArray Servers => (JsonArray)_data["servers"]!.DeepClone();
     internal JsonNode? Server(string id) => _data["servers"]!.AsArray().FirstOrDefault(s => (string?)s!["id"] == id);
     internal JsonObject Plans => new() { ["ok"] = true, ["currency"] = _data["currency"]!.DeepClone(), ["plans"] = _data["plans"]!.DeepClone() };

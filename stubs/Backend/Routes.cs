@@ -38,9 +38,9 @@ static class Routes
             a = null!;
             if (!s.Sessions.TryGetValue(Bearer(c), out var email) || !s.Accounts.TryGetValue(email, out a!))
                 return Err(401, "Your session ended — sign in again.");
-            if (a.Suspended) return Err(403, "This account is suspended.", "suspended", "key_suspended");
-            return null;
+            return Suspended(a);
         }
+        IResult? Suspended(Account a) => a.Suspended ? Err(403, "This account is suspended.", "suspended", "key_suspended") : null;
         // A paid location refuses a free account.
         IResult? Allowed(Account a, string server)
         {
@@ -62,7 +62,7 @@ static class Routes
         {
             var b = await Body(c);
             string email = (string?)b["email"] ?? "", password = (string?)b["password"] ?? "";
-            if (!s.Accounts.TryGetValue(email, out var a) || a.Password != password)
+            if (s.Authenticate(email, password) is not { } a)
                 return Err(401, "That email and password don't match an account.");
             return Ok(new JsonObject { ["token"] = s.SignIn(a.Email), ["account"] = new JsonObject { ["email"] = a.Email } });
         });
@@ -166,8 +166,7 @@ static class Routes
         {
             if (DeviceOf(c, out var d) is { } no) return no;
             var a = s.Accounts[d.Email];
-            if (a.Suspended) return Err(403, "This account is suspended.", "suspended", "key_suspended");
-            if (Allowed(a, d.Server) is { } refused) return refused;
+            if ((Suspended(a) ?? Allowed(a, d.Server)) is { } refused) return refused;
             return Ok(new JsonObject { ["tunnel"] = s.Tunnel(d) });
         });
 
@@ -208,7 +207,7 @@ static class Routes
                     return Page("Couldn't create the account", "<p>That email is taken or a field is empty.</p>");
                 s.AddAccount(email, password);
             }
-            else if (!s.Accounts.TryGetValue(email, out var a) || a.Password != password)
+            else if (s.Authenticate(email, password) == null)
                 return Page("Sign in to TelviRio", "<p>That email and password don't match.</p>" + Form($"/v1/link/{id}", "Sign in"));
             l.Email = email;
             return Page("You're signed in", "<p>Return to the TelviRio app; it finishes signing in by itself.</p>");
@@ -218,7 +217,7 @@ static class Routes
         app.MapPost("/v1/signin", async (HttpContext c) =>
         {
             var f = await c.Request.ReadFormAsync();
-            if (!s.Accounts.TryGetValue(f["email"].ToString().Trim(), out var a) || a.Password != f["password"])
+            if (s.Authenticate(f["email"].ToString().Trim(), f["password"].ToString()) is not { } a)
                 return Page("Your TelviRio account", "<p>That email and password don't match.</p>" + Form("/v1/signin", "Sign in"));
             var devices = string.Concat(s.Devices.Values.Where(d => d.Email == a.Email)
                 .Select(d => $"<li>{WebUtility.HtmlEncode(d.Name)} ({d.Id}, {d.Server})</li>"));
