@@ -93,7 +93,7 @@ sealed class Controller
         {
             configured = _api.Configured,
             full = _api.Base, host = _api.ApiHost,
-            custom = string.IsNullOrWhiteSpace(_prefs.Api),
+            custom = !string.IsNullOrWhiteSpace(_prefs.Api),
             canReset = Api.DefaultBase != "",
             busy = _serverBusy, msg = _serverMsg, msgKind = _serverMsgKind,
         },

@@ -94,9 +94,9 @@ internal static class LeakGuard
     }
 
     /// <summary>Installs the rules for a full tunnel; any left from before are
-    /// removed first. `hasV6Address` is whether the session assigned an IPv6
-    /// address — when it did, IPv6 traffic is left alone; when it didn't, v6
-    /// DNS and all other IPv6 are blocked.</summary>
+    /// removed first. DNS in both families goes to the tunnel's resolvers only.
+    /// `hasV6Address` is whether the session assigned an IPv6 address — when it
+    /// did, other IPv6 traffic is left alone; when it didn't, all IPv6 is blocked.</summary>
     internal static bool Apply(IReadOnlyList<IPAddress> dns, bool fullTunnel, bool hasV6Address, Action<string> log)
     {
         // Stale rules from an earlier run would otherwise keep blocking DNS, even in split tunnel
@@ -112,8 +112,7 @@ internal static class LeakGuard
         {
             // Both rules share one name, so a single delete by name removes both families.
             ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v4allow);
-            if (!hasV6Address)
-                ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v6allow);
+            ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v6allow);
         }
         // With no v6 address, all IPv6 traffic is blocked; otherwise it could leave outside the
         // tunnel.

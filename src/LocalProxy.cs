@@ -42,8 +42,9 @@ internal sealed class LocalProxy(string host, int port, string user, string pass
         {
             TcpClient c;
             // Cancellation from Dispose, or a stopped listener, throws here, and that ends the
-            // loop.
+            // loop; a socket error on one pending connection only skips that connection.
             try { c = await _listener.AcceptTcpClientAsync(_cts.Token); }
+            catch (SocketException) when (!_cts.IsCancellationRequested) { continue; }
             catch { break; }
             // Each connection runs unawaited, so one slow client never blocks accepting the next.
             _ = Handle(c);

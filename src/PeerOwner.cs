@@ -81,10 +81,11 @@ internal static class PeerOwner
                 try
                 {
                     using var peer = new WindowsIdentity(token);
+                    using var self = WindowsIdentity.GetCurrent();
                     // The peer is accepted only if its token SID equals this process's user SID,
                     // and a missing SID never matches.
                     return peer.User != null &&
-                        peer.User.Equals(WindowsIdentity.GetCurrent().User);
+                        peer.User.Equals(self.User);
                 }
                 finally { CloseHandle(token); }
             }

@@ -79,10 +79,13 @@ sealed class TunnelService : ServiceBase
         dir.SetAccessControl(security);
 
         // Files already in the folder (such as owner.sid) are brought under
-        // the folder's rules as well.
+        // the folder's rules as well: its owner, and no rules but those they inherit from it.
         foreach (var f in dir.GetFiles())
         {
-            try { f.SetAccessControl(new FileSecurity()); } catch { }
+            var fileSecurity = new FileSecurity();
+            fileSecurity.SetOwner(owner);
+            fileSecurity.SetAccessRuleProtection(isProtected: false, preserveInheritance: false);
+            f.SetAccessControl(fileSecurity);
         }
     }
 
@@ -127,14 +130,14 @@ sealed class TunnelService : ServiceBase
     {
         // Cancelling first ends the pipe loop before the tunnel is torn down.
         _stop.Cancel();
-        Down("service stop");
+        lock (_lock) Down("service stop");
         Log("service stopped");
     }
 
     protected override void OnShutdown()
     {
         _stop.Cancel();
-        Down("shutdown");
+        lock (_lock) Down("shutdown");
     }
 
     // --- pipe server -------------------------------------------------------------

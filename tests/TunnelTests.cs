@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json.Nodes;
 using static TelviRio.Tests.Stub;
@@ -18,9 +20,18 @@ public class TunnelTests
         var s = await Get();
         var (c, email) = await SignedIn();
         Assert.False(Installer.ServiceExists());
+        // An owner.sid left writable from before is brought under the secured folder's rules.
+        var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+        Directory.CreateDirectory(TunnelService.DataDir);
+        File.WriteAllText(TunnelService.OwnerFile, "");
+        var loose = new FileSecurity();
+        loose.AddAccessRule(new FileSystemAccessRule(everyone, FileSystemRights.Modify, AccessControlType.Allow));
+        new FileInfo(TunnelService.OwnerFile).SetAccessControl(loose);
         // A free account: the elevation path installs the service, then the server says no.
         await c.ChooseServer("loop-plus", true);
         Assert.True(Installer.ServiceExists());
+        Assert.DoesNotContain(new FileInfo(TunnelService.OwnerFile).GetAccessControl().GetAccessRules(true, true, typeof(SecurityIdentifier))
+            .Cast<FileSystemAccessRule>(), r => r.IdentityReference.Equals(everyone) && (r.FileSystemRights & FileSystemRights.WriteData) != 0);
         Assert.Equal("off", c.Conn);
         Assert.Equal("That location needs a paid plan — subscribe to use it.", (string?)Snap(c)["error"]);
         try
@@ -31,8 +42,8 @@ public class TunnelTests
             var snap = Snap(c);
             Assert.Equal("127.0.0.1", (string?)snap["exitIp"]);
             Assert.True((bool)snap["service"]!["running"]!);
-            // The tunnel gives an IPv6 address, so IPv6 stays open and only v4 DNS is guarded.
-            Assert.Equal(2, Rules().Count(r => r.Contains("TelviRio leak guard (DNS/")));
+            // The tunnel gives an IPv6 address, so IPv6 stays open and DNS is guarded in both families.
+            Assert.Equal(4, Rules().Count(r => r.Contains("TelviRio leak guard (DNS/")));
             var log = File.ReadAllText(Stubs + "iphlpapi.log");
             Assert.Contains("route 128.0.0.0/1", log);
             Assert.Contains("dns 10.66.0.1", log);
@@ -156,8 +167,9 @@ public class TunnelTests
             Assert.Single(Rules(), r => r.StartsWith("name=TelviRio leak guard (IPv6) ") && r.Contains("protocol=any"));
             Assert.True(LeakGuard.Active);
             Assert.True(LeakGuard.Apply([IPAddress.Parse("10.66.0.1")], true, true, log.Add));
-            Assert.Equal(2, Rules().Length);
-            Assert.All(Rules(), r => Assert.Contains("remoteip=0.0.0.0-10.66.0.0,", r));
+            Assert.Equal(4, Rules().Length);
+            Assert.All(Rules(), r => Assert.Contains("remoteport=53", r));
+            Assert.Equal(2, Rules().Count(r => r.Contains("remoteip=0.0.0.0-10.66.0.0,")));
             Assert.False(LeakGuard.Apply([], false, false, log.Add));
             Assert.Empty(Rules());
 
