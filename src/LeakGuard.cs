@@ -105,19 +105,19 @@ internal static class LeakGuard
         if (!fullTunnel) { log("leak guard: split tunnel, not applied"); return false; }
 
         bool ok = true;
-        var v4allow = RangesV4Except(dns);
+        var v4blocked = RangesV4Except(dns);
         // This is a blocked range as well; only the listed holes stay reachable.
-        var v6allow = RangesV6Except(dns);
+        var v6blocked = RangesV6Except(dns);
         foreach (var (proto, ruleName) in new[] { ("UDP", RuleDnsUdp), ("TCP", RuleDnsTcp) })
         {
             // Both rules share one name, so a single delete by name removes both families.
-            ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v4allow);
-            ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v6allow);
+            ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v4blocked);
+            ok &= Add(ruleName, log, "dir=out", "action=block", "protocol=" + proto, "remoteport=53", "remoteip=" + v6blocked);
         }
         // With no v6 address, all IPv6 traffic is blocked; otherwise it could leave outside the
         // tunnel.
         if (!hasV6Address)
-            ok &= Add(RuleV6, log, "dir=out", "action=block", "protocol=any", "remoteip=" + v6allow);
+            ok &= Add(RuleV6, log, "dir=out", "action=block", "protocol=any", "remoteip=" + v6blocked);
         Active = ok;
         log("leak guard: " + (ok ? "active (DNS to tunnel resolvers only" + (hasV6Address ? ")" : ", IPv6 blocked)")
                                  : "INCOMPLETE — see the netsh lines above"));
