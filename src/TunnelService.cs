@@ -393,11 +393,11 @@ sealed class TunnelService : ServiceBase
             _endpoint = endpoint.ToString();
             Log("tunnel up");
             // This is true when any allowed prefix has length 0, in either family.
-            var v4Full = allowed.Any(a => a.Len == 0);
-            var v6 = addrs.Any(a => a.Addr.AddressFamily == AddressFamily.InterNetworkV6);
+            var fullTunnel = allowed.Any(a => a.Len == 0);
+            var hasV6Address = addrs.Any(a => a.Addr.AddressFamily == AddressFamily.InterNetworkV6);
             // A failed leak guard is logged but doesn't fail the up, so the tunnel stays connected
             // without the guard.
-            try { LeakGuard.Apply(dns!, v4Full, v6, Log); }
+            try { LeakGuard.Apply(dns!, fullTunnel, hasV6Address, Log); }
             catch (Exception e) { Log("leak guard failed: " + e.Message); }
         }
         // A failed up may have left a half-configured adapter or routes, and Down removes them
