@@ -213,7 +213,7 @@ sealed class TunnelService : ServiceBase
             try
             {
                 server = NamedPipeServerStreamAcl.Create(
-                    "TelviRio-tunnel", PipeDirection.InOut, 4,
+                    TunnelClient.PipeName, PipeDirection.InOut, 4,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, Security());
                 // Cancelling _stop makes this throw OperationCanceledException, which is the only
                 // way the loop exits early.
