@@ -192,10 +192,9 @@ sealed class Controller
 
     void CheckServiceVersion()
     {
-        bool outdated = _service != null
+        _serviceOutdatedUi = _service != null
             && Version.TryParse(_service.Version, out var have)
             && Version.TryParse(Program.Version, out var want) && want > have;
-        _serviceOutdatedUi = outdated;
     }
 
     public async Task RefreshServers()

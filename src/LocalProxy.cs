@@ -64,8 +64,7 @@ internal sealed class LocalProxy(string host, int port, string user, string pass
             {
                 try
                 {
-                    var s403 = client.GetStream();
-                    await s403.WriteAsync(Encoding.ASCII.GetBytes(
+                    await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(
                         "HTTP/1.1 403 Forbidden\r\nConnection: close\r\nContent-Length: 0\r\n\r\n"));
                 }
                 catch { }
