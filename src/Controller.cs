@@ -180,7 +180,7 @@ sealed class Controller
         // The backup is restored only when Windows still points at the exact port this app last
         // used; any other setting is left alone, but the backup and port are cleared either way so
         // recovery never runs twice.
-        if (SystemProxy.PointsAtLoopback(out var now) && now == $"127.0.0.1:{_prefs.ProxyPort}")
+        if (SystemProxy.PointsAtLoopback(out var current) && current == $"127.0.0.1:{_prefs.ProxyPort}")
             SystemProxy.Restore(_prefs.ProxyBackup);
         _prefs.ProxyBackup = null;
         _prefs.ProxyPort = 0;
@@ -700,7 +700,7 @@ sealed class Controller
                 // If Windows' setting no longer points at us, the browser proxy
                 // is dead — stop rather than showing "Connected" against a
                 // server that nothing is using.
-                if (_proxy != null && !(SystemProxy.PointsAtLoopback(out var now) && now == $"127.0.0.1:{_proxy.Port}"))
+                if (_proxy != null && !(SystemProxy.PointsAtLoopback(out var current) && current == $"127.0.0.1:{_proxy.Port}"))
                 {
                     // The backup is dropped before disconnecting so TearDownProxy doesn't
                     // overwrite whatever else changed Windows' setting.
