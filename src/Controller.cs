@@ -396,10 +396,7 @@ sealed class Controller
         if (_service == null && Installer.ServiceExists() && Installer.TryStartService())
             _service = await TunnelClient.Call(new PipeRequest { Op = "hello" }, 5000);
         CheckServiceVersion();
-        bool outdated = _service != null
-            && Version.TryParse(_service.Version, out var have)
-            && Version.TryParse(Program.Version, out var want) && have < want;
-        if (_service != null && !outdated) return true;
+        if (_service != null && !_serviceOutdatedUi) return true;
 
         _notice = _service == null
             ? "Windows will ask once for permission to install the TelviRio tunnel service."
