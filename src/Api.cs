@@ -198,7 +198,7 @@ sealed class Api
         using var res = await Http.PostAsync(u, new FormUrlEncodedContent(new Dictionary<string, string>
         { ["email"] = email, ["page"] = "windows-app", ["website"] = "" }));
         JsonNode? j = null;
-        try { string raw = await res.Content.ReadAsStringAsync(); j = JsonNode.Parse(raw); } catch { }
+        try { j = JsonNode.Parse(await res.Content.ReadAsStringAsync()); } catch { }
         bool ok = B(j, "ok");
         string m = S(j, "msg");
         return (ok, m != "" ? m : (ok ? "You're on the list." : "That didn't work — try again later."));
