@@ -13,7 +13,7 @@ namespace TelviRio;
 /// </summary>
 internal static class Installer
 {
-    private const string ServiceName = "TelviRio";
+    internal const string ServiceName = "TelviRio";
 
     /// <summary>The app's own executable, beside its libraries.</summary>
     internal static string ExePath => Path.Combine(AppContext.BaseDirectory, "TelviRio.exe");

@@ -50,7 +50,7 @@ internal static class TunnelClient
             // A failed open still reaches the finally block, which closes only the handles that
             // are non-zero.
             if (scm == IntPtr.Zero) return 0;
-            svc = OpenService(scm, "TelviRio", 0x0004 /*SERVICE_QUERY_STATUS*/);
+            svc = OpenService(scm, Installer.ServiceName, 0x0004 /*SERVICE_QUERY_STATUS*/);
             if (svc == IntPtr.Zero) return 0;
             // SERVICE_STATUS_PROCESS is nine 32-bit fields, 36 bytes; dwProcessId is the eighth,
             // at offset 28.

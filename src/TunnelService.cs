@@ -41,7 +41,7 @@ sealed class TunnelService : ServiceBase
 
     public TunnelService()
     {
-        ServiceName = "TelviRio";
+        ServiceName = Installer.ServiceName;
         CanStop = true;
         CanShutdown = true;
         AutoLog = true;
