@@ -141,41 +141,41 @@ public class AccountTests
     }
 
     [Fact]
-    public async Task FreeLocationPointsWindowsProxyAtTheLocalProxyAndRestoresIt()
+    public void FreeLocationPointsWindowsProxyAtTheLocalProxyAndRestoresIt() => OnUi(async () =>
     {
-        var (c, email) = await SignedIn();
-        Assert.False(SystemProxy.PointsAtLoopback(out _));
-        await c.ChooseServer("loop-free", true);
-        Assert.Equal("on", c.Conn);
-        Assert.True(SystemProxy.PointsAtLoopback(out var server));
-        Assert.Equal($"127.0.0.1:{Store.LoadPrefs().ProxyPort}", server);
-        await Until(() => Snap(c)["proxyStats"] is JsonObject);
+            var (c, email) = await SignedIn();
+            Assert.False(SystemProxy.PointsAtLoopback(out _));
+            await c.ChooseServer("loop-free", true);
+            Assert.Equal("on", c.Conn);
+            Assert.True(SystemProxy.PointsAtLoopback(out var server));
+            Assert.Equal($"127.0.0.1:{Store.LoadPrefs().ProxyPort}", server);
+            await Until(() => Snap(c)["proxyStats"] is JsonObject);
 
-        await c.DisconnectAsync();
-        Assert.Equal("off", c.Conn);
-        Assert.False(SystemProxy.PointsAtLoopback(out _));
-        Assert.Null(Store.LoadPrefs().ProxyBackup);
-        Assert.DoesNotContain((await Get()).ProxySessions.Values, p => p.Email == email);
-    }
+            await c.DisconnectAsync();
+            Assert.Equal("off", c.Conn);
+            Assert.False(SystemProxy.PointsAtLoopback(out _));
+            Assert.Null(Store.LoadPrefs().ProxyBackup);
+            Assert.DoesNotContain((await Get()).ProxySessions.Values, p => p.Email == email);
+    });
 
     [Fact]
-    public async Task SuspensionDisconnectsAndAnEndedSessionSignsOut()
+    public void SuspensionDisconnectsAndAnEndedSessionSignsOut() => OnUi(async () =>
     {
-        var s = await Get();
-        var (c, email) = await SignedIn();
-        await c.ChooseServer("loop-free", true);
-        s.Suspend(email, true);
-        await c.RefreshAccount();
-        Assert.Equal("off", c.Conn);
-        Assert.Equal("key_suspended", (string?)Snap(c)["suspended"]!["code"]);
-        Assert.False(SystemProxy.PointsAtLoopback(out _));
+            var s = await Get();
+            var (c, email) = await SignedIn();
+            await c.ChooseServer("loop-free", true);
+            s.Suspend(email, true);
+            await c.RefreshAccount();
+            Assert.Equal("off", c.Conn);
+            Assert.Equal("key_suspended", (string?)Snap(c)["suspended"]!["code"]);
+            Assert.False(SystemProxy.PointsAtLoopback(out _));
 
-        s.Suspend(email, false);
-        foreach (var k in s.Sessions.Where(kv => kv.Value == email)) s.Sessions.TryRemove(k.Key, out _);
-        await c.RefreshAccount();
-        Assert.False(c.SignedIn);
-        Assert.Equal("Your session ended — sign in again.", (string?)Snap(c)["notice"]);
-    }
+            s.Suspend(email, false);
+            foreach (var k in s.Sessions.Where(kv => kv.Value == email)) s.Sessions.TryRemove(k.Key, out _);
+            await c.RefreshAccount();
+            Assert.False(c.SignedIn);
+            Assert.Equal("Your session ended — sign in again.", (string?)Snap(c)["notice"]);
+    });
 
     [Theory]
     [InlineData("127.0.0.1:8780", "http://127.0.0.1:8780/v1/vpn")]

@@ -36,6 +36,24 @@ internal static class Stub
         return (c, email);
     }
 
+    /// <summary>Runs a test's steps on one UI thread, as the window runs the controller, so
+    /// the controller's poll loops take turns with the steps instead of running beside them.</summary>
+    internal static void OnUi(Func<Task> steps)
+    {
+        Exception? failure = null;
+        var t = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new System.Windows.Forms.WindowsFormsSynchronizationContext());
+            var run = steps();
+            while (!run.IsCompleted) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
+            failure = run.Exception?.InnerException;
+        });
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        t.Join();
+        if (failure != null) throw failure;
+    }
+
     internal static JsonObject Snap(Controller c) => JsonSerializer.SerializeToNode(c.Snapshot())!.AsObject();
 
     internal static async Task Until(Func<bool> ok, int seconds = 20)
