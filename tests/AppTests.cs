@@ -10,26 +10,14 @@ namespace TelviRio.Tests;
 public class AppTests
 {
     /// <summary>Runs a form on its own UI thread, pumping messages until <paramref name="done"/> holds or time runs out.</summary>
-    internal static void OnUiThread(Func<MainForm, bool> done, Action<MainForm>? act = null, int seconds = 30)
+    internal static void OnUiThread(Func<MainForm, bool> done, Action<MainForm>? act = null, int seconds = 30) => Stub.OnUi(async () =>
     {
-        Exception? failure = null;
-        var t = new Thread(() =>
-        {
-            try
-            {
-                using var form = new MainForm(new Controller());
-                form.Show();
-                var sw = Stopwatch.StartNew();
-                while (!done(form) && sw.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(20); }
-                act?.Invoke(form);
-            }
-            catch (Exception e) { failure = e; }
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (failure != null) throw failure;
-    }
+        using var form = new MainForm(new Controller());
+        form.Show();
+        var sw = Stopwatch.StartNew();
+        while (!done(form) && sw.Elapsed.TotalSeconds < seconds) await Task.Delay(20);
+        act?.Invoke(form);
+    });
 
     internal static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
     internal static TextBox StateBox(MainForm f) => All(f).OfType<TextBox>().First(t => t.ReadOnly && t.Multiline);
